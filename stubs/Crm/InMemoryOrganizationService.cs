@@ -190,8 +190,6 @@ namespace Crm
                     return $"{reference.LogicalName}:{reference.Id}" + (reference.Name == null ? "" : $" ({reference.Name})");
                 case Entity party:
                     return Format(party.GetAttributeValue<object>("partyid"));
-                case EntityCollection collection:
-                    return Format(collection.Entities);
                 case string text:
                     return text;
                 case IEnumerable items:
