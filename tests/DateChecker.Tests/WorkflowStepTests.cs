@@ -3,7 +3,6 @@ using System.Activities;
 using System.Collections.Generic;
 using System.Linq;
 using Crm;
-using DateChecker;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Xunit;
@@ -29,8 +28,8 @@ namespace DateChecker.Tests
         private List<Entity> All(string entityName) =>
             service.RetrieveMultiple(new QueryExpression(entityName) { ColumnSet = new ColumnSet(true) }).Entities.ToList();
 
-        private void AddDateInformation(object noOfDays) =>
-            service.Create(new Entity("biz_dateinformation") { ["biz_noofdays"] = noOfDays, ["biz_isworkflowupdated"] = "False" });
+        private void AddDateInformation() =>
+            service.Create(new Entity("biz_dateinformation") { ["biz_noofdays"] = 7, ["biz_isworkflowupdated"] = "False" });
 
         private Guid AddUserWithRole(string fullName, string roleName)
         {
@@ -55,7 +54,7 @@ namespace DateChecker.Tests
         [Fact]
         public void SetupCreatesTheHolderKeepsOneDailyJobForItAndSetsTheFlag()
         {
-            AddDateInformation(7);
+            AddDateInformation();
 
             Run(new ManageOpportunityScheduler(), setupUserId);
             Run(new ManageOpportunityScheduler(), setupUserId);
@@ -73,7 +72,7 @@ namespace DateChecker.Tests
         public void SetupLeavesAnExistingHolderAndTheJobMatchesOnlyTheCommonName()
         {
             service.Create(new Entity("biz_opportunityscheduler") { ["biz_name"] = "Another holder" });
-            AddDateInformation(7);
+            AddDateInformation();
 
             Run(new ManageOpportunityScheduler(), setupUserId);
 
@@ -95,7 +94,7 @@ namespace DateChecker.Tests
         {
             Guid runningUser = AddUserWithRole("Ada <Admin>", "System Administrator");
             AddSubscription("dynamiccrm-opportunity-reminder", true);
-            AddDateInformation(7);
+            AddDateInformation();
             var blake = new EntityReference("systemuser", Guid.NewGuid()) { Name = "Blake & Co" };
             var casey = new EntityReference("systemuser", Guid.NewGuid()) { Name = "Casey" };
             AddOpportunity("Blake <today>", blake, -0.5);
@@ -151,7 +150,7 @@ namespace DateChecker.Tests
             Guid runningUser = AddUserWithRole("Ada", role);
             if (product != null)
                 AddSubscription(product, isActive);
-            AddDateInformation(7);
+            AddDateInformation();
             AddOpportunity("Due soon", new EntityReference("systemuser", runningUser) { Name = "Ada" }, 1);
 
             Run(new Microsoft.Crm.Sdk.Samples.DateChecker(), runningUser);
