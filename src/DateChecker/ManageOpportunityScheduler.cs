@@ -70,8 +70,9 @@ namespace DateChecker
                 if (dateinformations.Count > 0)
                 {
                     // The flag is compared as the text "True", which is the same text written back
-                    // after the job is registered, so a second run does nothing.
-                    if (dateinformations[0].Attributes["biz_isworkflowupdated"].ToString() == "True")
+                    // after the job is registered, so a second run does nothing; a record whose flag
+                    // was never set registers the job.
+                    if (dateinformations[0].Attributes.Contains("biz_isworkflowupdated") && dateinformations[0].Attributes["biz_isworkflowupdated"].ToString() == "True")
                     { }
                     else
                     {

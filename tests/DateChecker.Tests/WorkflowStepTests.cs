@@ -42,19 +42,24 @@ namespace DateChecker.Tests
         private void AddSubscription(string product, bool isActive) =>
             service.Create(new Entity("new_briritiafreedata") { ["new_product"] = product, ["new_isactive"] = isActive });
 
-        private void AddOpportunity(string name, EntityReference owner, double daysAhead, string state = "Open") =>
+        private void AddOpportunity(string name, EntityReference owner, int daysAhead, string state = "Open") =>
             service.Create(new Entity("opportunity")
             {
                 ["name"] = name,
                 ["statecode"] = state,
-                ["estimatedclosedate"] = DateTime.Now.AddDays(daysAhead),
+                ["estimatedclosedate"] = DateTime.Today.AddDays(daysAhead),
                 ["ownerid"] = owner
             });
 
-        [Fact]
-        public void SetupCreatesTheHolderKeepsOneDailyJobForItAndSetsTheFlag()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SetupCreatesTheHolderKeepsOneDailyJobForItAndSetsTheFlag(bool flagWritten)
         {
-            AddDateInformation();
+            if (flagWritten)
+                AddDateInformation();
+            else
+                service.Create(new Entity("biz_dateinformation") { ["biz_noofdays"] = 7 });
 
             Run(new ManageOpportunityScheduler(), setupUserId);
             Run(new ManageOpportunityScheduler(), setupUserId);
@@ -97,12 +102,13 @@ namespace DateChecker.Tests
             AddDateInformation();
             var blake = new EntityReference("systemuser", Guid.NewGuid()) { Name = "Blake & Co" };
             var casey = new EntityReference("systemuser", Guid.NewGuid()) { Name = "Casey" };
-            AddOpportunity("Blake <today>", blake, -0.5);
-            AddOpportunity("Harbor <renewal>", blake, 7.5);
-            AddOpportunity("Blake later", blake, 8.5);
-            AddOpportunity("Blake yesterday", blake, -1.5);
+            AddOpportunity("Blake <today>", blake, 0);
+            AddOpportunity("Harbor <renewal>", blake, 7);
+            AddOpportunity("Blake later", blake, 8);
+            AddOpportunity("Blake yesterday", blake, -1);
             AddOpportunity("Blake won", blake, 1, state: "Won");
             AddOpportunity("Casey soon", casey, 2);
+            AddOpportunity("Team deal", new EntityReference("team", Guid.NewGuid()) { Name = "Sales team" }, 1);
 
             Run(new Microsoft.Crm.Sdk.Samples.DateChecker(), runningUser);
 

@@ -12,7 +12,7 @@ namespace Microsoft.Crm.Sdk.Samples
 {
     /// <summary>
     /// Workflow step that, for a user holding an admin role and with the product record active,
-    /// emails each opportunity owner a table of their open opportunities whose estimated close date
+    /// emails each user who owns opportunities a table of their open opportunities whose estimated close date
     /// is within the configured number of days.
     /// </summary>
     public sealed class DateChecker : CodeActivity
@@ -159,8 +159,9 @@ namespace Microsoft.Crm.Sdk.Samples
 
                         #region "getting all opportunity owned users in a list "
                         // Distinct compares the owner references themselves, so each owner gets a
-                        // single email holding all of their matching opportunities.
-                        var lstUserCollection = opportunities.Select(m => m.Attributes["ownerid"]).Distinct().ToList();
+                        // single email holding all of their matching opportunities. Only users are
+                        // emailed; an opportunity owned by a team is skipped.
+                        var lstUserCollection = opportunities.Select(m => m.Attributes["ownerid"]).Where(m => ((EntityReference)m).LogicalName == "systemuser").Distinct().ToList();
                         #endregion
                         for (int i = 0; i < lstUserCollection.Count; i++)
                         {
@@ -179,10 +180,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                         {
                                             if (opportunities[j].Attributes.Contains("estimatedclosedate"))//if user has estimatedclosedate
                                             {
-                                                // Days is truncated toward zero: a close date 3.5
-                                                // days ahead gives -3, and one a few hours past
-                                                // gives 0, so both pass the check below.
-                                                int noofdays = (DateTime.Now - Convert.ToDateTime(opportunities[j].Attributes["estimatedclosedate"])).Days;
+                                                // Whole calendar days from today to the close date:
+                                                // a close date 3 days ahead gives -3, and one earlier
+                                                // today gives 0, so both pass the check below.
+                                                int noofdays = (DateTime.Now.Date - Convert.ToDateTime(opportunities[j].Attributes["estimatedclosedate"]).Date).Days;
                                                 // An opportunity is included when its close date is
                                                 // no more than numbOfDays whole days ahead; with
                                                 // numbOfDays 7, a date 7 days ahead is listed and
