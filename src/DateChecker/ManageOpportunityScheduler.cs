@@ -49,7 +49,7 @@ namespace DateChecker
                     //create if not already there
                     Entity entityOpportunityScheduler = new Entity("biz_opportunityscheduler");
                     entityOpportunityScheduler["biz_name"] = opportunitySchedulerCommonName;
-                    Guid accountId = service.Create(entityOpportunityScheduler);
+                    service.Create(entityOpportunityScheduler);
 
                 }
             }
@@ -92,6 +92,8 @@ namespace DateChecker
                             QueryExpression query = new QueryExpression();
                             query.EntityName = "biz_opportunityscheduler";
                             query.ColumnSet = new ColumnSet("biz_name");
+                            // The job deletes every biz_opportunityscheduler record whose name
+                            // equals the common name, the same record the first block creates.
                             query.Criteria = new FilterExpression
                             {
                                 Conditions =
@@ -104,9 +106,6 @@ namespace DateChecker
                                         }
                                     }
                             };
-                            // The job deletes every biz_opportunityscheduler record whose name
-                            // equals the common name, the same record the first block creates.
-                            QueryExpression qrqToMakeJobs = query;
                             #endregion
 
 
@@ -114,7 +113,7 @@ namespace DateChecker
                             BulkDeleteRequest req = new BulkDeleteRequest
                             {
                                 JobName = jobName,
-                                QuerySet = new QueryExpression[] { qrqToMakeJobs },
+                                QuerySet = new QueryExpression[] { query },
                                 StartDateTime = System.DateTime.Now,
                                 RecurrencePattern = recurrencePattern,//the above query will be checked everyday
                                 SendEmailNotification = false,
@@ -128,11 +127,10 @@ namespace DateChecker
                             #endregion
 
                             #region "update the date and isworkflowupdated"
-                            Entity entityInformation = new Entity("biz_dateinformation");
                             ColumnSet columns = new ColumnSet("biz_isworkflowupdated");
                             // The record is fetched again with just the flag column so that the
                             // update writes only that field.
-                            entityInformation = service.Retrieve("biz_dateinformation", dateInformationGuid, columns);
+                            Entity entityInformation = service.Retrieve("biz_dateinformation", dateInformationGuid, columns);
                             entityInformation["biz_isworkflowupdated"] = "True";
 
                             service.Update(entityInformation);
