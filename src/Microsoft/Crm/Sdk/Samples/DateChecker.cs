@@ -161,14 +161,14 @@ namespace Microsoft.Crm.Sdk.Samples
                         // Distinct compares the owner references themselves, so each owner gets a
                         // single email holding all of their matching opportunities. Only users are
                         // emailed; an opportunity owned by a team is skipped.
-                        var lstUserCollection = opportunities.Select(m => m.Attributes["ownerid"]).Where(m => ((EntityReference)m).LogicalName == "systemuser").Distinct().ToList();
+                        var lstUserCollection = opportunities.Select(m => (EntityReference)m.Attributes["ownerid"]).Where(m => m.LogicalName == "systemuser").Distinct().ToList();
                         #endregion
                         for (int i = 0; i < lstUserCollection.Count; i++)
                         {
                             #region "to send emails to the error collecting by looking thriugh the opportunity entities"
 
                             // This owner id is the recipient of the email built below.
-                            var userEmail = ((EntityReference)lstUserCollection[i]).Id;
+                            var userEmail = lstUserCollection[i].Id;
                             string cony = string.Empty;// to convert html to tablebased structure
                             if (opportunities.Count > 0)
                             {
@@ -176,7 +176,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 {
                                     if (opportunities[j].Attributes["opportunityid"] != null || opportunities[j].Attributes["opportunityid"].ToString() != "undefined")
                                     {
-                                        if (((EntityReference)opportunities[j].Attributes["ownerid"]).Id == ((EntityReference)lstUserCollection[i]).Id)
+                                        if (((EntityReference)opportunities[j].Attributes["ownerid"]).Id == lstUserCollection[i].Id)
                                         {
                                             if (opportunities[j].Attributes.Contains("estimatedclosedate"))//if user has estimatedclosedate
                                             {
@@ -254,11 +254,10 @@ namespace Microsoft.Crm.Sdk.Samples
                                 party2[0]["partyid"] = new EntityReference("systemuser", context.UserId);
 
                                 Entity email = new Entity("email");
-                                email.LogicalName = "email";
                                 email["subject"] = "Due date for your open opportunities";
                                 // The greeting uses the owner's display name taken from the owner
                                 // reference, HTML-encoded like the table cells.
-                                email["description"] = "<h3>Hi  " + WebUtility.HtmlEncode(((EntityReference)lstUserCollection[i]).Name) + ", </h3>" + "<br/>This Email is Sent to Remind You about Your Open Opportunities." + "<br/><br/>" + cony + "<br/><br/>" + "Best Regards," + "<br/>" + WebUtility.HtmlEncode(Convert.ToString(usersDetails[0].Attributes["fullname"]));
+                                email["description"] = "<h3>Hi  " + WebUtility.HtmlEncode(lstUserCollection[i].Name) + ", </h3>" + "<br/>This Email is Sent to Remind You about Your Open Opportunities." + "<br/><br/>" + cony + "<br/><br/>" + "Best Regards," + "<br/>" + WebUtility.HtmlEncode(Convert.ToString(usersDetails[0].Attributes["fullname"]));
                                 email["to"] = party1;
                                 email["from"] = party2;
                                 email["actualdurationminutes"] = 1;
@@ -278,7 +277,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                     sendEmailreq.IssueSend = true;
                                     sendEmailreq.TrackingToken = "";
 
-                                    SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                    service.Execute(sendEmailreq);
                                 }
                                 catch (Exception ex)
                                 {
@@ -312,7 +311,7 @@ namespace Microsoft.Crm.Sdk.Samples
                             Entity accountScheduledEntity = new Entity("biz_opportunityscheduler");
                             accountScheduledEntity["biz_name"] = workflowFolderCommonName;//holder for bulk delete account job
 
-                            Guid scheduledEntityId = service.Create(accountScheduledEntity);
+                            service.Create(accountScheduledEntity);
 
                         }
                     }
