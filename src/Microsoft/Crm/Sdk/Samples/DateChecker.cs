@@ -161,22 +161,22 @@ namespace Microsoft.Crm.Sdk.Samples
                         // Distinct compares the owner references themselves, so each owner gets a
                         // single email holding all of their matching opportunities. Only users are
                         // emailed; an opportunity owned by a team is skipped.
-                        var lstUserCollection = opportunities.Select(m => (EntityReference)m.Attributes["ownerid"]).Where(m => m.LogicalName == "systemuser").Distinct().ToList();
+                        var owners = opportunities.Select(m => (EntityReference)m.Attributes["ownerid"]).Where(m => m.LogicalName == "systemuser").Distinct().ToList();
                         #endregion
-                        for (int i = 0; i < lstUserCollection.Count; i++)
+                        for (int i = 0; i < owners.Count; i++)
                         {
                             #region "to send emails to the error collecting by looking thriugh the opportunity entities"
 
                             // This owner id is the recipient of the email built below.
-                            var userEmail = lstUserCollection[i].Id;
-                            string cony = string.Empty;// to convert html to tablebased structure
+                            var ownerId = owners[i].Id;
+                            string opportunityTable = string.Empty;// to convert html to tablebased structure
                             if (opportunities.Count > 0)
                             {
                                 for (int j = 0; j < opportunities.Count; j++)
                                 {
                                     if (opportunities[j].Attributes["opportunityid"] != null || opportunities[j].Attributes["opportunityid"].ToString() != "undefined")
                                     {
-                                        if (((EntityReference)opportunities[j].Attributes["ownerid"]).Id == lstUserCollection[i].Id)
+                                        if (((EntityReference)opportunities[j].Attributes["ownerid"]).Id == ownerId)
                                         {
                                             if (opportunities[j].Attributes.Contains("estimatedclosedate"))//if user has estimatedclosedate
                                             {
@@ -193,15 +193,15 @@ namespace Microsoft.Crm.Sdk.Samples
                                                     // The first matching row also writes the table
                                                     // header and opens tbody; the first row's tr is not
                                                     // closed in this string.
-                                                    if (cony == string.Empty)
+                                                    if (opportunityTable == string.Empty)
                                                     {
                                                         // Names are HTML-encoded before insertion; dates are
                                                         // shown as day/month/year.
-                                                        cony = @"<table  style='width:auto; min-width:30%; max-width:60%; border-collapse: collapse; border:1px solid #ececec;'><thead><tr><th align='center' style='border:1px solid #ececec;'>Opportunity</th><th align='center' style='border:1px solid #ececec; width:62px;'>Due Date</th></tr></thead>" + "<tbody><tr><td style='padding: 0px 2px; border:1px solid #ececec;'>" + WebUtility.HtmlEncode(opportunities[j].Attributes["name"].ToString()) + "</td><td style='padding: 0px 2px; border:1px solid #ececec; width:68px;'>" + Convert.ToDateTime(opportunities[j].Attributes["estimatedclosedate"]).Date.ToString("dd/MM/yyyy") + "</td>";
+                                                        opportunityTable = @"<table  style='width:auto; min-width:30%; max-width:60%; border-collapse: collapse; border:1px solid #ececec;'><thead><tr><th align='center' style='border:1px solid #ececec;'>Opportunity</th><th align='center' style='border:1px solid #ececec; width:62px;'>Due Date</th></tr></thead>" + "<tbody><tr><td style='padding: 0px 2px; border:1px solid #ececec;'>" + WebUtility.HtmlEncode(opportunities[j].Attributes["name"].ToString()) + "</td><td style='padding: 0px 2px; border:1px solid #ececec; width:68px;'>" + Convert.ToDateTime(opportunities[j].Attributes["estimatedclosedate"]).Date.ToString("dd/MM/yyyy") + "</td>";
                                                     }
                                                     else
                                                     {
-                                                        cony = cony + "<tr><td style='padding: 0px 2px; border:1px solid #ececec;'>" + WebUtility.HtmlEncode(opportunities[j].Attributes["name"].ToString()) + "</td><td style='padding: 0px 2px; border:1px solid #ececec; width:68px;'>" + Convert.ToDateTime(opportunities[j].Attributes["estimatedclosedate"]).Date.ToString("dd/MM/yyyy") + "</td></tr>";
+                                                        opportunityTable = opportunityTable + "<tr><td style='padding: 0px 2px; border:1px solid #ececec;'>" + WebUtility.HtmlEncode(opportunities[j].Attributes["name"].ToString()) + "</td><td style='padding: 0px 2px; border:1px solid #ececec; width:68px;'>" + Convert.ToDateTime(opportunities[j].Attributes["estimatedclosedate"]).Date.ToString("dd/MM/yyyy") + "</td></tr>";
                                                     }
                                                 }
                                             }
@@ -210,12 +210,12 @@ namespace Microsoft.Crm.Sdk.Samples
                                 }
                                 // The table is closed only when at least one row was written, so
                                 // an owner with no matching opportunities gets no email.
-                                if (cony != string.Empty)
+                                if (opportunityTable != string.Empty)
                                 {
-                                    cony = cony + "</tbody></table>";//closing the opportunity table
+                                    opportunityTable = opportunityTable + "</tbody></table>";//closing the opportunity table
                                 }
                             }
-                            if (cony != string.Empty)
+                            if (opportunityTable != string.Empty)
                             {
                                 qry = new QueryExpression
                                 {
@@ -244,7 +244,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 party1[0] = new Entity("activityparty");
 
                                 //Get the entity reference of the user to whom the email should be sent
-                                party1[0]["partyid"] = new EntityReference("systemuser", userEmail);
+                                party1[0]["partyid"] = new EntityReference("systemuser", ownerId);
 
                                 Entity[] party2 = new Entity[1];
 
@@ -257,7 +257,7 @@ namespace Microsoft.Crm.Sdk.Samples
                                 email["subject"] = "Due date for your open opportunities";
                                 // The greeting uses the owner's display name taken from the owner
                                 // reference, HTML-encoded like the table cells.
-                                email["description"] = "<h3>Hi  " + WebUtility.HtmlEncode(lstUserCollection[i].Name) + ", </h3>" + "<br/>This Email is Sent to Remind You about Your Open Opportunities." + "<br/><br/>" + cony + "<br/><br/>" + "Best Regards," + "<br/>" + WebUtility.HtmlEncode(Convert.ToString(usersDetails[0].Attributes["fullname"]));
+                                email["description"] = "<h3>Hi  " + WebUtility.HtmlEncode(owners[i].Name) + ", </h3>" + "<br/>This Email is Sent to Remind You about Your Open Opportunities." + "<br/><br/>" + opportunityTable + "<br/><br/>" + "Best Regards," + "<br/>" + WebUtility.HtmlEncode(Convert.ToString(usersDetails[0].Attributes["fullname"]));
                                 email["to"] = party1;
                                 email["from"] = party2;
                                 email["actualdurationminutes"] = 1;
