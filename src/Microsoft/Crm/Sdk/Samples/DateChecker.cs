@@ -289,11 +289,11 @@ namespace Microsoft.Crm.Sdk.Samples
                             #endregion
                         }
                     }
-                    #region "creating the account scheduler"//containing workflow for performing the bulk delete job
+                    #region "creating the opportunity scheduler"//containing workflow for performing the bulk delete job
 
                     // Must match the name used by the setup step, because the daily bulk delete
                     // job matches holder records by this exact name.
-                    string workflowFolderCommonName = "Opportunity Scheduler";//folder name common across both opportunity and account record
+                    string opportunitySchedulerCommonName = "Opportunity Scheduler";
                     {
                         qry = new QueryExpression
                         {
@@ -307,11 +307,11 @@ namespace Microsoft.Crm.Sdk.Samples
                         // deletes it the next run of this step puts it back.
                         if (opportunityschedulers.Count <= 0)
                         {
-                            //creating the account scheduler holding the account workflow schedule
-                            Entity accountScheduledEntity = new Entity("biz_opportunityscheduler");
-                            accountScheduledEntity["biz_name"] = workflowFolderCommonName;//holder for bulk delete account job
+                            //creating the opportunity scheduler that the bulk delete job matches
+                            Entity entityOpportunityScheduler = new Entity("biz_opportunityscheduler");
+                            entityOpportunityScheduler["biz_name"] = opportunitySchedulerCommonName;//holder for the bulk delete job
 
-                            service.Create(accountScheduledEntity);
+                            service.Create(entityOpportunityScheduler);
 
                         }
                     }
